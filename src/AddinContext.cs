@@ -56,7 +56,7 @@ namespace GenericTelemetryAddin
 
         public Func<Dictionary<string, string>> GetCloudSetting { get; set; } = () => AddinEnvironment.CloudSettings;
 
-        private AddinManifest.AddinSettings _addinSettings;
+        private AddinSettings _addinSettings;
         private MachineInfo _machineInfo;
 
         public string LogonUserId => Helper.GetLogonUserId();
@@ -135,7 +135,7 @@ namespace GenericTelemetryAddin
 
             try
             {
-                _addinSettings = AddinManifest.AddinSettings.FromJson(settings[SettingKey]);
+                _addinSettings = AddinSettings.FromJson(settings[SettingKey]);
             }
             catch
             {

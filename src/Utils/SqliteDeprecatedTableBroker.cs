@@ -12,7 +12,6 @@ using System.Data.SQLite;
 using System.Linq;
 using GenericTelemetryAddin.Model;
 using GenericTelemetryAddin.Model.Sql;
-using GenericTelemetryAddin.Utils.Shell;
 using Evritra.VantageService.Utilities;
 
 namespace GenericTelemetryAddin.Utils

@@ -7,13 +7,11 @@
  * succeed (table created) before the writer thread starts, and TryQuit wakes that thread so it can
  * end.
  */
-using GenericTelemetryAddin.Message;
 using System;
 using System.Collections.Generic;
 using GenericTelemetryAddin.Model;
 using System.Data.SQLite;
 using GenericTelemetryAddin.Model.Sql;
-using GenericTelemetryAddin.Utils.Shell;
 using Evritra.VantageService.Utilities;
 using System.Linq;
 using System.Threading;
