@@ -105,7 +105,10 @@ namespace Evritra.VantageService.Utilities.FileSystemUtil
             try
             {
                 Directory.CreateDirectory(path);
-                File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                if (!OperatingSystem.IsWindows())
+                {
+                    File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                }
                 return true;
             }
             catch (Exception e)
