@@ -7,6 +7,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -73,12 +74,14 @@ namespace GenericTelemetryAddin.Tests
                     return;
                 }
 
+                // The answer is taken before the body is handed to the test, which may then queue
+                // the answer for the next post.
+                context.Response.StatusCode = Answers.TryDequeue(out var status) ? status : 200;
                 using (var reader = new StreamReader(context.Request.InputStream))
                 {
                     _bodies.Add(reader.ReadToEnd());
                 }
 
-                context.Response.StatusCode = Answers.TryDequeue(out var status) ? status : 200;
                 context.Response.Close();
             }
         }
@@ -196,14 +199,35 @@ namespace GenericTelemetryAddin.Tests
         }
 
         /// <summary>
-        /// Lets the store's writer thread save what was logged, asks for an upload pass and returns
-        /// the first body posted, or null.
+        /// Asks for upload passes, a second apart while none posts (the store's writer thread may
+        /// not have saved what was logged yet), and returns the first body posted, or null.
         /// </summary>
         public JObject Upload()
         {
             Thread.Sleep(300);
-            Send("Vantage.Telemetry", "ActiveUploading");
-            return Collector.Next();
+            for (var attempt = 0; attempt < 15; attempt++)
+            {
+                Send("Vantage.Telemetry", "ActiveUploading");
+                var body = Collector.Next(1000);
+                if (body != null)
+                {
+                    return body;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Counts the rows in one of the add-in's event tables, in the file that the table brokers
+        /// name by joining folder and file with a backslash.
+        /// </summary>
+        public long StoredRows(string table)
+        {
+            var file = Path.Combine(Root, "AddinData", "GenericTelemetryAddin") + "\\telemetry_data.db";
+            using var db = new SQLiteConnection("Data Source=" + file);
+            db.Open();
+            return (long)new SQLiteCommand("select count(*) from " + table, db).ExecuteScalar();
         }
 
         public void Dispose()

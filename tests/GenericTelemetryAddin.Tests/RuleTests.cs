@@ -120,12 +120,15 @@ namespace GenericTelemetryAddin.Tests
                 harness.Log("LogEvent", name);
             }
             harness.Send("Vantage.Telemetry", "LogEvent", EventPayload("Four", appKey: "Other-Key", appName: "Other"));
+            WaitUntil(() => harness.StoredRows("tb_telemetry_normal_event") == 4);
 
             var bodies = new[] { harness.Upload(), harness.Collector.Next(), harness.Collector.Next() };
 
             Assert.Null(harness.Collector.Next(1000));
-            var packages = bodies.Select(b => (string)b["app_info"]["a_name"] + ":" + string.Join(",", EventNames(b))).OrderBy(p => p);
-            Assert.Equal(new[] { "Companion:One,Two", "Companion:Three", "Other:Four" }, packages);
+            // Two writer threads serve a table, so the rows' order need not be the order logged.
+            var packages = bodies.Select(b => (string)b["app_info"]["a_name"] + ":" + EventNames(b).Length).OrderBy(p => p);
+            Assert.Equal(new[] { "Companion:1", "Companion:2", "Other:1" }, packages);
+            Assert.Equal(new[] { "Four", "One", "Three", "Two" }, bodies.SelectMany(EventNames).OrderBy(n => n));
         }
 
         [Fact]
