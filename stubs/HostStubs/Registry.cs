@@ -66,13 +66,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
                 lock (FileLock)
                 {
                     var keys = Load();
-                    var path = Normalize(key);
-                    if (!keys.TryGetValue(path, out var values))
-                    {
-                        keys[path] = values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    }
-
-                    values[name] = value;
+                    ValuesOf(keys, Normalize(key))[name] = value;
                     Directory.CreateDirectory(VantageConfigUtil.ServiceRoot);
                     File.WriteAllText(RegistryFile, JsonConvert.SerializeObject(keys, Formatting.Indented));
                     return true;
@@ -102,12 +96,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             var stored = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(RegistryFile));
             foreach (var entry in stored ?? keys)
             {
-                var path = Normalize(entry.Key);
-                if (!keys.TryGetValue(path, out var values))
-                {
-                    keys[path] = values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                }
-
+                var values = ValuesOf(keys, Normalize(entry.Key));
                 foreach (var value in entry.Value)
                 {
                     values[value.Key] = value.Value;
@@ -115,6 +104,19 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             }
 
             return keys;
+        }
+
+        /// <summary>
+        /// The values of one key, added empty when the key is absent.
+        /// </summary>
+        private static Dictionary<string, string> ValuesOf(Dictionary<string, Dictionary<string, string>> keys, string path)
+        {
+            if (!keys.TryGetValue(path, out var values))
+            {
+                keys[path] = values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            }
+
+            return values;
         }
 
         /// <summary>

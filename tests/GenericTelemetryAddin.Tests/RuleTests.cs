@@ -22,9 +22,14 @@ namespace GenericTelemetryAddin.Tests
     {
         private static AddinContext LoadedContext(JObject settings)
         {
+            return LoadedContext(settings.ToString());
+        }
+
+        private static AddinContext LoadedContext(string allSettings)
+        {
             var context = new AddinContext
             {
-                GetCloudSetting = () => new Dictionary<string, string> { ["AllSettings"] = settings.ToString() }
+                GetCloudSetting = () => new Dictionary<string, string> { ["AllSettings"] = allSettings }
             };
             context.LoadSettings();
             return context;
@@ -81,8 +86,7 @@ namespace GenericTelemetryAddin.Tests
 
             settings["dataRemainTime"] = "soon";
             Assert.Equal(AddinContext.DefaultDataRemainTime, LoadedContext(settings).DataRemainTime);
-            var unparsable = new AddinContext { GetCloudSetting = () => new Dictionary<string, string> { ["AllSettings"] = "{" } };
-            unparsable.LoadSettings();
+            var unparsable = LoadedContext("{");
             Assert.Empty(unparsable.AppWhiteList);
             Assert.Equal(AddinContext.DefaultTransmissionInterval, unparsable.TransmissionInterval);
         }
