@@ -141,8 +141,8 @@ namespace GenericTelemetryAddin.ContractHandlers
 
         private MetricDataRecord ToMetricFormat(LogEventRequest request)
         {
-            // FailCount starts at 0. CreateTime is the local clock written with invariant digits;
-            // T and Z are literal pattern characters, not a time-zone conversion.
+            // FailCount starts at 0. CreateTime is the UTC clock written with invariant digits and
+            // marked with Z.
             return new MetricDataRecord
             {
                 UserId = request.SID,
@@ -154,7 +154,7 @@ namespace GenericTelemetryAddin.ContractHandlers
                 EventDate = request.EventDate,
                 EventData = request.EData,
                 FailCount = 0,
-                CreateTime = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)
+                CreateTime = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)
             };
         }
 

@@ -4,7 +4,7 @@
  * events is refused, and setup only opens a connection without creating the table. Every database
  * call first gets the cached connection, building it through CreateConnection and Init if needed,
  * then runs its SQL under a class-wide lock. Failures are logged and turned into null or no-op
- * results rather than thrown, except in MarkAsFail.
+ * results rather than thrown.
  */
 using System;
 using System.Collections.Generic;
@@ -145,8 +145,8 @@ namespace GenericTelemetryAddin.Utils
 
         /// <summary>
         /// Writes each record's in-memory FailCount plus one inside a single transaction. For
-        /// example, a record read with FailCount 2 is stored as 3. Unlike the other operations,
-        /// nothing here catches a SQL error.
+        /// example, a record read with FailCount 2 is stored as 3. A SQL error is logged and leaves
+        /// the counts as they were.
         /// </summary>
         public void MarkAsFail(List<MetricDataRecord> metricItemList)
         {
@@ -159,19 +159,26 @@ namespace GenericTelemetryAddin.Utils
 
             lock (DbOperateLock)
             {
-                using (SQLiteTransaction trans = db.BeginTransaction())
+                try
                 {
-                    foreach (var item in metricItemList)
+                    using (SQLiteTransaction trans = db.BeginTransaction())
                     {
-                        using (SQLiteCommand startCommand = new SQLiteCommand("update " + _tableName + " set fail_count = @fail_count where id = @id", db))
+                        foreach (var item in metricItemList)
                         {
-                            startCommand.Parameters.AddWithValue("@id", item.Id);
-                            startCommand.Parameters.AddWithValue("@fail_count", item.FailCount + 1);
-                            var rows = startCommand.ExecuteNonQuery();
-                            LogUtil.Logger.Warn($"Marking transmission failure for items: {rows}");
+                            using (SQLiteCommand startCommand = new SQLiteCommand("update " + _tableName + " set fail_count = @fail_count where id = @id", db))
+                            {
+                                startCommand.Parameters.AddWithValue("@id", item.Id);
+                                startCommand.Parameters.AddWithValue("@fail_count", item.FailCount + 1);
+                                var rows = startCommand.ExecuteNonQuery();
+                                LogUtil.Logger.Warn($"Marking transmission failure for items: {rows}");
+                            }
                         }
+                        trans.Commit();
                     }
-                    trans.Commit();
+                }
+                catch (Exception e)
+                {
+                    LogUtil.Logger.Warn("Failed to mark metrics as failed " + e.Message);
                 }
             }
         }
@@ -270,8 +277,9 @@ namespace GenericTelemetryAddin.Utils
         }
 
         /// <summary>
-        /// Returns the cached connection if there is one. Otherwise it builds one under the lock; a
-        /// null result leaves the field null, so the next call tries again.
+        /// Returns the cached connection if there is one. Otherwise it builds one under the lock,
+        /// unless another call cached one first; a null result leaves the field null, so the next
+        /// call tries again.
         /// </summary>
         private SQLiteConnection GetReadWriteConnection()
         {
@@ -281,7 +289,10 @@ namespace GenericTelemetryAddin.Utils
             }
             lock (DbOperateLock)
             {
-                _readwriteConnection = CreateConnection();
+                if (_readwriteConnection == null)
+                {
+                    _readwriteConnection = CreateConnection();
+                }
                 return _readwriteConnection;
             }
         }
@@ -303,6 +314,7 @@ namespace GenericTelemetryAddin.Utils
             catch (Exception exc)
             {
                 _retrySetup++;
+                db.Dispose();
                 LogUtil.Logger.Warn("failed to create data table: " + exc.Message);
             }
             return _setup;

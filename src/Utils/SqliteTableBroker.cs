@@ -180,7 +180,8 @@ namespace GenericTelemetryAddin.Utils
 
         /// <summary>
         /// Stores each record's FailCount plus one in one transaction, based on the value read
-        /// earlier; a record read with 0 becomes 1. SQL errors here are not caught.
+        /// earlier; a record read with 0 becomes 1. A SQL error is logged and leaves the counts as
+        /// they were.
         /// </summary>
         public void MarkAsFail(List<MetricDataRecord> metricItemList)
         {
@@ -193,19 +194,26 @@ namespace GenericTelemetryAddin.Utils
 
             lock (DbOperateLock)
             {
-                using (SQLiteTransaction trans = db.BeginTransaction())
+                try
                 {
-                    foreach (var item in metricItemList)
+                    using (SQLiteTransaction trans = db.BeginTransaction())
                     {
-                        using (SQLiteCommand startCommand = new SQLiteCommand("update " + _tableName + " set fail_count = @fail_count where id = @id", db))
+                        foreach (var item in metricItemList)
                         {
-                            startCommand.Parameters.AddWithValue("@id", item.Id);
-                            startCommand.Parameters.AddWithValue("@fail_count", item.FailCount + 1);
-                            var rows = startCommand.ExecuteNonQuery();
-                            LogUtil.Logger.Warn($"Marking transmission failure for items: {rows}");
+                            using (SQLiteCommand startCommand = new SQLiteCommand("update " + _tableName + " set fail_count = @fail_count where id = @id", db))
+                            {
+                                startCommand.Parameters.AddWithValue("@id", item.Id);
+                                startCommand.Parameters.AddWithValue("@fail_count", item.FailCount + 1);
+                                var rows = startCommand.ExecuteNonQuery();
+                                LogUtil.Logger.Warn($"Marking transmission failure for items: {rows}");
+                            }
                         }
+                        trans.Commit();
                     }
-                    trans.Commit();
+                }
+                catch (Exception e)
+                {
+                    LogUtil.Logger.Warn("Failed to mark metrics as failed " + e.Message);
                 }
             }
         }
@@ -311,8 +319,8 @@ namespace GenericTelemetryAddin.Utils
         }
 
         /// <summary>
-        /// Returns the cached connection or builds one under the lock. A null result is not cached,
-        /// so later calls retry.
+        /// Returns the cached connection or, when none is cached once the lock is held, builds one.
+        /// A null result is not cached, so later calls retry.
         /// </summary>
         private SQLiteConnection GetReadWriteConnection()
         {
@@ -322,15 +330,18 @@ namespace GenericTelemetryAddin.Utils
             }
             lock (DbOperateLock)
             {
-                _readwriteConnection = CreateConnection();
+                if (_readwriteConnection == null)
+                {
+                    _readwriteConnection = CreateConnection();
+                }
                 return _readwriteConnection;
             }
         }
 
         /// <summary>
         /// Opens the file, ensures the table exists and caches this connection as the shared one.
-        /// On any exception _setup keeps its prior value and the failure is counted toward the
-        /// retry limit.
+        /// On any exception the connection is closed, _setup keeps its prior value and the failure
+        /// is counted toward the retry limit.
         /// </summary>
         private bool SetupTable()
         {
@@ -347,6 +358,7 @@ namespace GenericTelemetryAddin.Utils
             catch (Exception exc)
             {
                 _retrySetup++;
+                db.Dispose();
                 LogUtil.Logger.Warn("failed to create data table: " + exc.Message);
             }
             return _setup;
@@ -406,14 +418,27 @@ namespace GenericTelemetryAddin.Utils
                         lock (DbOperateLock)
                         {
                             // One transaction per batch; a failed insert is logged inside
-                            // InsertEvent and the rest of the batch still commits.
-                            using (SQLiteTransaction trans = dbConnection.BeginTransaction())
+                            // InsertEvent and the rest of the batch still commits. When the
+                            // transaction cannot begin or commit, the batch goes back to the front
+                            // of the queue and is written at the next wake-up.
+                            try
                             {
-                                foreach (var item in requests)
+                                using (SQLiteTransaction trans = dbConnection.BeginTransaction())
                                 {
-                                    InsertEvent(item, dbConnection);
+                                    foreach (var item in requests)
+                                    {
+                                        InsertEvent(item, dbConnection);
+                                    }
+                                    trans.Commit();
                                 }
-                                trans.Commit();
+                            }
+                            catch (Exception e)
+                            {
+                                LogUtil.Logger.Error("failed to save metric events: " + e.Message);
+                                lock (_requestQueueLock)
+                                {
+                                    _requestQueue.InsertRange(0, requests);
+                                }
                             }
                         }
                     }

@@ -219,13 +219,17 @@ namespace GenericTelemetryAddin.Tests
         }
 
         /// <summary>
-        /// Counts the rows in one of the add-in's event tables, in the file that the table brokers
-        /// name by joining folder and file with a backslash.
+        /// The add-in's database file, named by joining folder and file with a backslash as the
+        /// table brokers do.
+        /// </summary>
+        public string DbFile => Path.Combine(Root, "AddinData", "GenericTelemetryAddin") + "\\telemetry_data.db";
+
+        /// <summary>
+        /// Counts the rows in one of the add-in's event tables.
         /// </summary>
         public long StoredRows(string table)
         {
-            var file = Path.Combine(Root, "AddinData", "GenericTelemetryAddin") + "\\telemetry_data.db";
-            using var db = new SQLiteConnection("Data Source=" + file);
+            using var db = new SQLiteConnection("Data Source=" + DbFile);
             db.Open();
             return (long)new SQLiteCommand("select count(*) from " + table, db).ExecuteScalar();
         }

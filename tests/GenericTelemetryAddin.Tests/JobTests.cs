@@ -3,6 +3,7 @@
  * scheduler events through OnSchedulerEvent, uploads to a loopback collector.
  */
 using System;
+using System.Data.SQLite;
 using System.IO;
 using System.Threading;
 using Evritra.VantageService.Utilities.Addin;
@@ -32,6 +33,18 @@ namespace GenericTelemetryAddin.Tests
             Assert.Equal(new[] { "Accepted" }, EventNames(body));
             Assert.Equal(AppKey, (string)body["app_info"]["a_key"]);
             Assert.Equal("home", (string)body["events"][0]["e_data"]["page"]);
+
+            // Another connection holds the file's write lock past the writer's 3 s busy timeout: the
+            // batch waits in the queue and is stored with the next event.
+            using (var other = new SQLiteConnection("Data Source=" + harness.DbFile))
+            {
+                other.Open();
+                using var transaction = other.BeginTransaction();
+                harness.Log("LogEvent", "Waited");
+                Thread.Sleep(TimeSpan.FromSeconds(6));
+            }
+            harness.Log("LogEvent", "Next");
+            Assert.Equal(new[] { "Waited", "Next" }, EventNames(harness.Upload()));
         }
 
         [Fact]

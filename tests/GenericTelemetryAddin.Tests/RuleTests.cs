@@ -187,6 +187,13 @@ namespace GenericTelemetryAddin.Tests
 
             broker.MarkAsFail(Events());
             broker.MarkAsFail(Events());
+            using (var other = new SQLiteConnection("Data Source=" + root + "\\events.db"))
+            {
+                // Another connection holds the write lock: the count stays and nothing is thrown.
+                other.Open();
+                using var transaction = other.BeginTransaction();
+                broker.MarkAsFail(Events());
+            }
             Assert.All(Events(), e => Assert.Equal(2, e.FailCount));
             broker.MarkAsDeleted(new[] { Events()[0].Id });
             broker.CleanData(-1);
