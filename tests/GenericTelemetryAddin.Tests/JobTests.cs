@@ -35,7 +35,9 @@ namespace GenericTelemetryAddin.Tests
             Assert.Equal("home", (string)body["events"][0]["e_data"]["page"]);
 
             // Another connection holds the file's write lock past the writer's 3 s busy timeout: the
-            // batch waits in the queue and is stored with the next event.
+            // batch waits in the queue and is stored with the next event. The pass that posted
+            // "Accepted" ends first, so it has marked that event as sent.
+            WaitUntil(() => !harness.Addin.AddinMetricsUploader.IsUpLoading);
             using (var other = new SQLiteConnection("Data Source=" + harness.DbFile))
             {
                 other.Open();
