@@ -11,9 +11,7 @@ namespace Windows.Networking.Connectivity
 {
     public enum NetworkConnectivityLevel
     {
-        None,
         LocalAccess,
-        ConstrainedInternetAccess,
         InternetAccess
     }
 

@@ -178,6 +178,7 @@ namespace GenericTelemetryAddin.Tests
         {
             var root = FreshRoot();
             var broker = new SqliteTableBroker(root, "events.db", "tb_events", TableType.NormalEventTable);
+            var dataSource = "Data Source=" + root + "\\events.db";
             foreach (var name in new[] { "Sent", "Unsent" })
             {
                 broker.AddEventToQueue(new LogEventRequest { SID = "S-1-5-21-7", AppKey = AppKey, AppName = AppName, AppVersion = "1", EventName = name, EventDate = "d", EData = "{}" });
@@ -187,7 +188,7 @@ namespace GenericTelemetryAddin.Tests
 
             broker.MarkAsFail(Events());
             broker.MarkAsFail(Events());
-            using (var other = new SQLiteConnection("Data Source=" + root + "\\events.db"))
+            using (var other = new SQLiteConnection(dataSource))
             {
                 // Another connection holds the write lock: the count stays and nothing is thrown.
                 other.Open();
@@ -199,7 +200,7 @@ namespace GenericTelemetryAddin.Tests
             broker.CleanData(-1);
 
             Assert.Equal(new[] { "Unsent" }, Events().Select(e => e.EventName));
-            using var db = new SQLiteConnection("Data Source=" + root + "\\events.db");
+            using var db = new SQLiteConnection(dataSource);
             db.Open();
             Assert.Equal(1L, new SQLiteCommand("select count(*) from tb_events", db).ExecuteScalar());
             broker.TryQuit();
