@@ -83,9 +83,9 @@ namespace GenericTelemetryAddin
         /// Passing true forces a fresh read. A failed read gives null and leaves the previously
         /// cached value in place.
         /// </summary>
-        public MachineInfo GetMachineInfo(bool fromCache = false)
+        public MachineInfo GetMachineInfo(bool refresh = false)
         {
-            if (fromCache || _machineInfo == null)
+            if (refresh || _machineInfo == null)
             {
                 var machineInfo = Helper.GetDeviceInfo();
                 if (machineInfo != null)

@@ -26,6 +26,6 @@ namespace GenericTelemetryAddin
         void LoadSettings();
         bool IsMetricEnabled(string sid);
         string GetFakeUid(string sid);
-        MachineInfo GetMachineInfo(bool fromCache = false);
+        MachineInfo GetMachineInfo(bool refresh = false);
     }
 }

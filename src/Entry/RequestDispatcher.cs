@@ -42,7 +42,7 @@ namespace GenericTelemetryAddin.Entry
                         { "LogEnforcedEvent", contractHandler.HandleLogEnforcedEventCmd},
                         { "LogEnforcedFullPackageEvent", contractHandler.HandleLogEnforcedFullPackageEventCmd},
                         { "LogPrioritizedEvent", contractHandler.HandleLogPrioritizedEventCmd },
-                        { "ActiveUploading", (payload, response)=> { return contractHandler.HandleActiveUploadingCmd(metricsUploader); } },
+                        { "ActiveUploading", (payload, progressCallback)=> { return contractHandler.HandleActiveUploadingCmd(metricsUploader); } },
                         { "Get-MetricsSettings", contractHandler.HandleGetMetricsSettingsCmd }
                     }
                 },

@@ -19,7 +19,7 @@ namespace GenericTelemetryAddin.Utils
     public interface ISqliteDbBroker
     {
         ISqliteTableBroker GetTableBroker(TableType tableType);
-        void CleanData(long remainTimeSpan);
+        void CleanData(long remainSeconds);
         void TryQuit();
     }
 }

@@ -23,7 +23,7 @@ namespace GenericTelemetryAddin.Utils
         void MarkAsFail(List<MetricDataRecord> metricItemList);
         void MarkAsDeleted(IEnumerable<long> idArray);
         List<MetricDataRecord> GetEvents(string systemUser, string currentUser, int size = 100);
-        void CleanData(long remainTimeSpan);
+        void CleanData(long remainSeconds);
         void TryQuit();
     }
 }
