@@ -247,7 +247,7 @@ namespace GenericTelemetryAddin.ContractHandlers
 
             // This runs before the consent check because it may fill in the SID, which that check
             // reads.
-            if (!IsSessionIdValid(requestData, ref response))
+            if (!IsSidValid(requestData, ref response))
             {
                 return false;
             }
@@ -270,7 +270,7 @@ namespace GenericTelemetryAddin.ContractHandlers
         /// A missing SID is replaced in the request itself, so the stored event carries the
         /// resolved user; code 6 is set only when that lookup also yields nothing.
         /// </summary>
-        private bool IsSessionIdValid(LogEventRequest requestData, ref Response response)
+        private bool IsSidValid(LogEventRequest requestData, ref Response response)
         {
             if (string.IsNullOrEmpty(requestData.SID))
             {
@@ -365,9 +365,9 @@ namespace GenericTelemetryAddin.ContractHandlers
                 return false;
             }
 
-            var formatCheckRest = ValidateFormat(requestData);
+            var formatCheckResult = ValidateFormat(requestData);
 
-            if (formatCheckRest == ErrorCode.ERROR)
+            if (formatCheckResult == ErrorCode.ERROR)
             {
                 response.ErrorCode = 2;
                 response.ErrorDesc = $"Error, The package will be ignored due to invalid format";
@@ -376,7 +376,7 @@ namespace GenericTelemetryAddin.ContractHandlers
                 return false;
             }
 
-            if (formatCheckRest == ErrorCode.WARNING)
+            if (formatCheckResult == ErrorCode.WARNING)
             {
                 response.ErrorCode = 1;
                 response.ErrorDesc = $"Warn, The package miss some information but it will be still upload";

@@ -332,12 +332,11 @@ namespace GenericTelemetryAddin.MetricsUploader
         }
 
         /// <summary>
-        /// Each item in groupData is a single record, even though the loop variable is named group;
-        /// it is sent, then deleted or marked failed, by itself.
+        /// Each record is sent, then deleted or marked failed, by itself.
         /// </summary>
-        private void TransmitFullPackagedEvents(ISqliteTableBroker tableBroker, List<MetricDataRecord> groupData, String sid)
+        private void TransmitFullPackagedEvents(ISqliteTableBroker tableBroker, List<MetricDataRecord> records, String sid)
         {            
-                foreach (var group in groupData)
+                foreach (var record in records)
                 {
                     if (!CanTransmit(tableBroker.Enforced, sid))
                     {
@@ -345,15 +344,15 @@ namespace GenericTelemetryAddin.MetricsUploader
                         return;
                     }
 
-                    Boolean result = _ludpBroker.SendFullPackagedEvent(group);
+                    Boolean result = _ludpBroker.SendFullPackagedEvent(record);
 
                     if (result)
                     {
-                        tableBroker.MarkAsDeleted(new Int64[] { group.Id });
+                        tableBroker.MarkAsDeleted(new Int64[] { record.Id });
                     }
                     else
                     {
-                        tableBroker.MarkAsFail(new List<MetricDataRecord>() { group });
+                        tableBroker.MarkAsFail(new List<MetricDataRecord>() { record });
                     }
 
                     _customTimer.Sleep(200);

@@ -183,7 +183,7 @@ namespace GenericTelemetryAddin.Model
         public string Priority { get; set; }
 
         [JsonProperty(PropertyName = "e_time")]
-        public string OccuranceDate { get; set; }
+        public string OccurrenceDate { get; set; }
 
         [JsonProperty(PropertyName = "e_data")]
         public Object Data { get; set; }

@@ -27,7 +27,7 @@ namespace GenericTelemetryAddin.Utils
         /// Local date and time followed by the value's own offset, such as +08:00; zzz does not
         /// convert the value to UTC.
         /// </summary>
-        private const string LudpSqliteUtcFormat = "yyyy-MM-ddTHH:mm:sszzz";
+        private const string LudpDateFormat = "yyyy-MM-ddTHH:mm:sszzz";
 
         private readonly IHttpBroker _httpBroker;
         private readonly IAddinContext _addinContext;
@@ -129,12 +129,12 @@ namespace GenericTelemetryAddin.Utils
         {
             try
             {
-                return date.ToString(LudpSqliteUtcFormat, CultureInfo.InvariantCulture);
+                return date.ToString(LudpDateFormat, CultureInfo.InvariantCulture);
             }
             catch (Exception e)
             {
                 LogUtil.Logger.Info("failed to format datetime info:" + e.Message);
-                return DateTimeOffset.Now.ToString(LudpSqliteUtcFormat, CultureInfo.InvariantCulture);
+                return DateTimeOffset.Now.ToString(LudpDateFormat, CultureInfo.InvariantCulture);
             }
         }
 
@@ -230,7 +230,7 @@ namespace GenericTelemetryAddin.Utils
                     EventName = item.EventName,
                     Count = "1",
                     Priority = "1",
-                    OccuranceDate = FormatDate(itemDate),
+                    OccurrenceDate = FormatDate(itemDate),
                     Data = eventData
                 });
 
