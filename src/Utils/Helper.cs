@@ -154,7 +154,6 @@ namespace GenericTelemetryAddin.Utils
             // A missing or unparsable value makes DateTime.Parse throw. The exception is swallowed
             // and the result is DateTime.MinValue.
             string result = registryHelper.QueryValue(HomeKey, LastTransmissionDate);
-            DateTime defaultDate = DateTime.MinValue;
             try
             {
                 return DateTime.Parse(result);
@@ -163,7 +162,7 @@ namespace GenericTelemetryAddin.Utils
             {
             }
 
-            return defaultDate;
+            return DateTime.MinValue;
         }
 
         public static bool SetLastTransmissionDate(IRegistryQuery registryHelper,DateTime transmissionDate)

@@ -118,7 +118,7 @@ namespace GenericTelemetryAddin.Utils
 
             using (new ImpersonateHelper())
             {
-                LogUtil.Logger.Info(string.Format("Start to send metrics: event count: 1"));
+                LogUtil.Logger.Info("Start to send metrics: event count: 1");
                 var httpCode = _httpBroker.MakePostRequestAsync(new Uri(uri), payload, CancellationToken.None).Result;
                 LogUtil.Logger.Info($"Send metrics complete:{httpCode}");
 
