@@ -9,6 +9,7 @@ using Evritra.VantageService.Utilities.Contract;
 using GenericTelemetryAddin.Entry;
 using GenericTelemetryAddin.ContractHandlers;
 using GenericTelemetryAddin.MetricsUploader;
+using GenericTelemetryAddin.Model;
 using GenericTelemetryAddin.Utils;
 
 namespace GenericTelemetryAddin.Entry
@@ -36,14 +37,14 @@ namespace GenericTelemetryAddin.Entry
             _contractHandlerMap = new Dictionary<string, Dictionary<string, CommandHandler>>
             {
                 {
-                    "Vantage.Telemetry", new Dictionary<string, CommandHandler>
+                    TelemetryContract.Contract, new Dictionary<string, CommandHandler>
                     {
-                        { "LogEvent", contractHandler.HandleLogEventCmd},
-                        { "LogEnforcedEvent", contractHandler.HandleLogEnforcedEventCmd},
-                        { "LogEnforcedFullPackageEvent", contractHandler.HandleLogEnforcedFullPackageEventCmd},
-                        { "LogPrioritizedEvent", contractHandler.HandleLogPrioritizedEventCmd },
-                        { "ActiveUploading", (payload, progressCallback)=> { return contractHandler.HandleActiveUploadingCmd(metricsUploader); } },
-                        { "Get-MetricsSettings", contractHandler.HandleGetMetricsSettingsCmd }
+                        { TelemetryContract.LogEvent, contractHandler.HandleLogEventCmd},
+                        { TelemetryContract.LogEnforcedEvent, contractHandler.HandleLogEnforcedEventCmd},
+                        { TelemetryContract.LogEnforcedFullPackageEvent, contractHandler.HandleLogEnforcedFullPackageEventCmd},
+                        { TelemetryContract.LogPrioritizedEvent, contractHandler.HandleLogPrioritizedEventCmd },
+                        { TelemetryContract.ActiveUploading, (payload, progressCallback)=> { return contractHandler.HandleActiveUploadingCmd(metricsUploader); } },
+                        { TelemetryContract.GetMetricsSettings, contractHandler.HandleGetMetricsSettingsCmd }
                     }
                 },
                 {
